@@ -29,16 +29,19 @@ public sealed class Xbim3DModelContext(IfcStore model, ILogger? logger = null, I
     // A face set's geometry has the face set's label.
     public IEnumerable<XbimShapeInstance> ShapeInstances()
     {
-        foreach (var product in model.Instances.OfType<IIfcProduct>())
-            foreach (var item in IfcEntity.List((product.Representation as IfcEntity)?.A[2]).OfType<IfcEntity>()
+        foreach (var product in model.Instances.OfType<IIfcProduct>().Where(p => p.Representation is not null))
+        {
+            var placement = Place(product.A[5]);
+            foreach (var item in IfcEntity.List(((IfcEntity)product.Representation!).A[2]).OfType<IfcEntity>()
                 .Where(r => r.A[1] as string == "Body").SelectMany(r => IfcEntity.List(r.A[3]).OfType<IfcEntity>()))
             {
                 if (item is IfcTriangulatedFaceSet)
                     yield return new(product.EntityLabel, item.EntityLabel,
-                        product is IIfcFeatureElement ? OpeningsOnly : OpeningsAndAdditionsIncluded, Place(product.A[5]));
+                        product is IIfcFeatureElement ? OpeningsOnly : OpeningsAndAdditionsIncluded, placement);
                 else log?.LogWarning("#{Item} of product {GlobalId} is not meshed by the xBIM stand-in: only IfcTriangulatedFaceSet is.",
                     item.EntityLabel, product.GlobalId);
             }
+        }
     }
 
     public IXbimShapeGeometryData ShapeGeometry(int label)
