@@ -81,14 +81,14 @@ internal class Program
                 var m = maps[0];
                 // IFC map conversion applies scale before rotation.
                 double xAxis = (double)(m.XAxisAbscissa ?? 1d), yAxis = (double)(m.XAxisOrdinate ?? 0d);
-                double axis = Math.Sqrt(xAxis * xAxis + yAxis * yAxis);
+                double axisLength = Math.Sqrt(xAxis * xAxis + yAxis * yAxis);
                 // Without a projected CRS or map unit, offsets are taken to be in model units
                 // converted to metres.
                 double targetMeter = metres; var target = m.TargetCRS as IIfcProjectedCRS;
                 if (target is not null) { mapReference = target.Name.ToString(); if (target.MapUnit is { } u) targetMeter = UnitFactorToMetre(u); }
                 // A zero-length axis cannot be normalised, so no transform is produced and
                 // MapTransform stays null.
-                if (axis < 1e-12) warnings.Add("Invalid map-conversion axis; use explicit placement.");
+                if (axisLength < 1e-12) warnings.Add("Invalid map-conversion axis; use explicit placement.");
                 // IfcMapConversionScaled and nonuniform semantics cannot be represented by the one scale factor below.
                 // Refuse rather than applying an unsupported similarity transform.
                 else if (m.GetType().Name.Contains("Scaled"))
@@ -99,7 +99,7 @@ internal class Program
                     // to vertices already converted to metres; for example, Scale 1 with
                     // millimetre map units and metre model gives 0.001 / 1 = 0.001.
                     double scale = ((double)(m.Scale ?? 1d)) * targetMeter / metres;
-                    xAxis /= axis; yAxis /= axis;
+                    xAxis /= axisLength; yAxis /= axisLength;
                     // This is a row-major 3x3 rotation-scale followed by the translation; the axis
                     // was normalised above, so scale alone sets the size and rotation never
                     // stretches.
@@ -137,9 +137,9 @@ internal class Program
         // Conversion units are resolved recursively down to a metre SI unit; anything else throws.
         if (unit is IIfcConversionBasedUnit conversion)
         {
-            var m = conversion.ConversionFactor;
-            return Convert.ToDouble(m.ValueComponent.Value, System.Globalization.CultureInfo.InvariantCulture) *
-                UnitFactorToMetre((IIfcNamedUnit)m.UnitComponent);
+            var factor = conversion.ConversionFactor;
+            return Convert.ToDouble(factor.ValueComponent.Value, System.Globalization.CultureInfo.InvariantCulture) *
+                UnitFactorToMetre((IIfcNamedUnit)factor.UnitComponent);
         }
         throw new InvalidDataException("Unsupported IFC map unit. Convert the map CRS to metres before import.");
     }
