@@ -98,7 +98,7 @@ internal class Program
                     // Scale maps target units to metres, then divides by metres so the 3x3 applies
                     // to vertices already converted to metres; for example, Scale 1 with
                     // millimetre map units and metre model gives 0.001 / 1 = 0.001.
-                    double scale = ((double)(m.Scale ?? 1d)) * targetMeter / metres;
+                    double scale = (double)(m.Scale ?? 1d) * targetMeter / metres;
                     xAxis /= axisLength; yAxis /= axisLength;
                     // This is a row-major 3x3 rotation-scale followed by the translation; the axis
                     // was normalised above, so scale alone sets the size and rotation never
